@@ -1,0 +1,6 @@
+/// <summary>
+/// A blocked player: Unblock.
+/// </summary>
+public class BlockedPlayerUI : MemberEntryUI
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// A friend: Block, Remove.
+/// </summary>
+public class FriendEntryUI : MemberEntryUI
+{
+}

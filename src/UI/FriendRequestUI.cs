@@ -1,0 +1,6 @@
+/// <summary>
+/// An incoming friend request: Accept, Decline, Block.
+/// </summary>
+public class FriendRequestUI : MemberEntryUI
+{
+}
