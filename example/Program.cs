@@ -63,6 +63,8 @@ public static class Game
             if (go.GetComponent<TMP_InputField>() is TMP_InputField f) text.AppendLine($"{path}: [{f.text}]");
             if (go.GetComponent<Button>() != null) text.AppendLine($"{path}: <button>");
             if (go.GetComponent<Toggle>() is Toggle o) text.AppendLine($"{path}: <toggle {(o.isOn ? "on" : "off")}>");
+            if (go.GetComponent<Image>() is Image image) text.AppendLine($"{path}: {image.color}");
+            if (go.name == "Highlight(Clone)") text.AppendLine($"{path}: at {go.transform.position}");
             if (go.GetComponent<Tile>() is Tile tile)
                 text.AppendLine($"{path}: tile {tile.Index} at {tile.transform.position} rotation {tile.Rotation}{(tile.Placed ? " placed" : "")}");
             if (go.GetComponent<Meeple>() is Meeple m && m.Player != null)

@@ -35,7 +35,7 @@ namespace UnityEngine
         static readonly Dictionary<(System.Type, string), MethodInfo> methods = new();
         public static int frameCount { get; private set; }
 
-        /// Runs one frame: posted continuations, Start and Update, scene loads, coroutines, tweens,
+        /// Runs one frame: posted continuations, scene loads, Start and Update, coroutines, tweens,
         /// then the destroys queued during the frame.
         public static void Frame()
         {
@@ -44,9 +44,6 @@ namespace UnityEngine
             Time.deltaTime = frameCount == 0 ? 0 : now - Time.time;
             Time.time = now;
             context.Pump();
-            var live = components.ToList();
-            foreach (var c in live.Where(c => Live(c) && !c.started)) { c.started = true; Call(c, "Start"); }
-            foreach (var c in live.Where(c => Live(c) && c.started)) Call(c, "Update");
             foreach (var op in operations.ToList())
             {
                 op.progress = Math.Min(0.9f, ++op.steps * 0.3f);
@@ -56,6 +53,9 @@ namespace UnityEngine
                 op.progress = 1;
                 op.isDone = true;
             }
+            var live = components.ToList();
+            foreach (var c in live.Where(c => Live(c) && !c.started)) { c.started = true; Call(c, "Start"); }
+            foreach (var c in live.Where(c => Live(c) && c.started)) Call(c, "Update");
             foreach (var co in coroutines.ToList())
             {
                 if (co.startFrame == frameCount) continue;
@@ -154,6 +154,7 @@ namespace UnityEngine
             operations.Clear();
             tweens.Clear();
             SceneManager.Clear();
+            Application.quitRequested = false;
             Resetting?.Invoke();
         }
 

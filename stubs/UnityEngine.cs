@@ -399,7 +399,7 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool quitRequested { get; private set; }
+        public static bool quitRequested { get; internal set; }
         public static void Quit() { quitRequested = true; Debug.Log("Application.Quit"); }
         public static string persistentDataPath =>
             Environment.GetEnvironmentVariable("PERSISTENT_DATA_PATH") ?? System.IO.Path.Combine(AppContext.BaseDirectory, "SaveData");

@@ -1,17 +1,63 @@
+using System.Globalization;
+using Gameplay;
+using Managers;
 using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-/// Starts the program as its users meet it and gives the tests its commands and screen.
+/// Starts the program as its users meet it and gives the tests its commands.
 public static class Support
 {
-    public static void Start() => Game.Start();
-
     public static void Run(params string[] commands)
     {
         foreach (var c in commands) Game.Run(c);
     }
 
     public static string Text(string path) => Host.Find(path)?.GetComponent<TMPro.TextMeshProUGUI>()?.text;
+
+    public static string LatestLog => Text("Log content/Log entry(Clone)");
+
+    public static Board Board => GameManager.Current.board;
+
+    /// From the start to a local game of the given players, blank names left blank.
+    public static void StartLocalGame(params string[] names)
+    {
+        Game.Start();
+        Run("click Slot 0");
+        for (int i = 2; i < names.Length; i++) Run("click More");
+        for (int i = 0; i < names.Length; i++) Run($"type Name {i + 1} {names[i]}");
+        Run("click Start");
+    }
+
+    /// Draws a tile and places it, by drag and rotation, on the first highlighted position.
+    public static Tile PlaceDrawnTile()
+    {
+        Run("click Draw tile");
+        var target = Board.highlightedTiles[0].transform.position;
+        Run(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2}", Board.currentTileObject.name, target.x, target.y));
+        for (int i = 0; i < 4 && !Board.currentTile.CheckPlacement(); i++) Run("click Rotate");
+        Run("click Place tile");
+        return Board.currentTile;
+    }
+
+    /// Lays a tile of the given type on the board, turned clockwise the given times.
+    public static Tile Put(int type, float x, float y, int turns = 0)
+    {
+        var obj = Object.Instantiate((GameObject)Resources.Load("Prefabs/" + type), new Vector3(x, y), Quaternion.identity, Board.transform);
+        var tile = obj.GetComponent<Tile>();
+        tile.InitInstance(type);
+        for (int i = 0; i < turns; i++) tile.Rotate();
+        tile.Place();
+        return tile;
+    }
+
+    /// Puts a meeple of the player on the tile's area at that side.
+    public static Meeple PutMeeple(int player, Tile tile, Tile.Side side)
+    {
+        var meeple = Object.Instantiate(Board.meeplePrefab, tile.vertices[side].transform.position, Quaternion.identity, Board.transform).GetComponent<Meeple>();
+        meeple.InitInstance(GameManager.Current.Players[player], tile);
+        meeple.Place();
+        return meeple;
+    }
 }

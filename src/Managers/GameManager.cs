@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Gameplay;
@@ -53,13 +54,15 @@ namespace Managers
             ShowButtons(-1);
         }
 
-        private void Update()
+        private IEnumerator Start()
         {
-            // Online, the host starts once every expected client is connected.
             NetworkManager network = NetworkManager.Singleton;
-            if (Players.Count > 0 || network == null || !network.IsServer) return;
-            if (network.ConnectedClientsIds.Count < expectedPlayerCount) return;
+            if (network == null || !network.IsServer) yield break;
 
+            // Online, the host starts once every expected client is connected; clients answer a
+            // frame after the scene has loaded at the earliest.
+            yield return null;
+            yield return new WaitUntil(() => network.ConnectedClientsIds.Count >= expectedPlayerCount);
             StartGameOnline(network.ConnectedClientsIds);
         }
 
