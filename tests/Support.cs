@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Linq;
 using Gameplay;
 using Managers;
 using UnityEngine;
@@ -18,7 +19,14 @@ public static class Support
 
     public static string LatestLog => Text("Log content/Log entry(Clone)");
 
-    public static Board Board => GameManager.Current.board;
+    /// Whether the in-game log shows that line.
+    public static bool Logged(string line)
+    {
+        var log = Host.Find("Log content").transform;
+        return Enumerable.Range(0, log.childCount).Any(i => log.GetChild(i).GetComponent<TMPro.TextMeshProUGUI>().text == line);
+    }
+
+    public static Board GameBoard => GameManager.Current.board;
 
     /// From the start to a local game of the given players, blank names left blank.
     public static void StartLocalGame(params string[] names)
@@ -30,21 +38,29 @@ public static class Support
         Run("click Start");
     }
 
+    /// Leaves only these tiles in the deck.
+    public static void DeckOf(params int[] types)
+    {
+        var deck = GameBoard.Deck;
+        while (!deck.IsEmpty) deck.GetTile(deck.GetTileIdx());
+        foreach (var t in types) deck.ReturnTile(t);
+    }
+
     /// Draws a tile and places it, by drag and rotation, on the first highlighted position.
     public static Tile PlaceDrawnTile()
     {
         Run("click Draw tile");
-        var target = Board.highlightedTiles[0].transform.position;
-        Run(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2}", Board.currentTileObject.name, target.x, target.y));
-        for (int i = 0; i < 4 && !Board.currentTile.CheckPlacement(); i++) Run("click Rotate");
+        var target = GameBoard.highlightedTiles[0].transform.position;
+        Run(string.Format(CultureInfo.InvariantCulture, "drag {0} {1} {2}", GameBoard.currentTileObject.name, target.x, target.y));
+        for (int i = 0; i < 4 && !GameBoard.currentTile.CheckPlacement(); i++) Run("click Rotate");
         Run("click Place tile");
-        return Board.currentTile;
+        return GameBoard.currentTile;
     }
 
     /// Lays a tile of the given type on the board, turned clockwise the given times.
     public static Tile Put(int type, float x, float y, int turns = 0)
     {
-        var obj = Object.Instantiate((GameObject)Resources.Load("Prefabs/" + type), new Vector3(x, y), Quaternion.identity, Board.transform);
+        var obj = Object.Instantiate((GameObject)Resources.Load("Prefabs/" + type), new Vector3(x, y), Quaternion.identity, GameBoard.transform);
         var tile = obj.GetComponent<Tile>();
         tile.InitInstance(type);
         for (int i = 0; i < turns; i++) tile.Rotate();
@@ -55,7 +71,7 @@ public static class Support
     /// Puts a meeple of the player on the tile's area at that side.
     public static Meeple PutMeeple(int player, Tile tile, Tile.Side side)
     {
-        var meeple = Object.Instantiate(Board.meeplePrefab, tile.vertices[side].transform.position, Quaternion.identity, Board.transform).GetComponent<Meeple>();
+        var meeple = Object.Instantiate(GameBoard.meeplePrefab, tile.vertices[side].transform.position, Quaternion.identity, GameBoard.transform).GetComponent<Meeple>();
         meeple.InitInstance(GameManager.Current.Players[player], tile);
         meeple.Place();
         return meeple;

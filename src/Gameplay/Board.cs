@@ -417,6 +417,7 @@ namespace Gameplay
             {
                 Destroy(currentTileObject);
                 currentTileObject = null;
+                HideAvailablePos();
                 Debug.LogInGame(GameManager.Current.CurrentPlayer.Name + " tossed the tile");
                 GameManager.Current.MoveToNextState();
             }
@@ -434,6 +435,7 @@ namespace Gameplay
         {
             Destroy(currentTileObject);
             currentTileObject = null;
+            HideAvailablePos();
             Debug.LogInGame(playerName + " tossed the tile");
         }
 
@@ -448,6 +450,9 @@ namespace Gameplay
                 // The tile is taken out of tileObjects before it is destroyed so the list keeps no
                 // destroyed object; the online client path destroys it without removing it.
                 tileObjects.Remove(currentTileObject);
+                // Hidden at once: Destroy waits for the frame's end, and the tile would still be
+                // found as a neighbour of the next one.
+                currentTileObject.SetActive(false);
                 Destroy(currentTileObject);
                 // The tile index goes back into the deck before the next draw, so the same tile
                 // can be drawn again.
@@ -466,6 +471,7 @@ namespace Gameplay
         [ClientRpc]
         private void RedrawTile_ClientRpc(int tileNum)
         {
+            currentTileObject.SetActive(false);
             Destroy(currentTileObject);
             Deck.ReturnTile(currentTile.Index);
             SpawnTile(tileNum, Camera.main.transform.position);
