@@ -34,6 +34,11 @@ public static class Game
             case "key": Host.Press(Enum.Parse<KeyCode>(arg, true)); break;
             case "wait": Host.Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;
             case "screen": Console.Write(Screen()); break;
+            case "profile":
+                // Another player signing in at this machine, or the first one again.
+                Authentication.Authenticate(arg, 1).Wait();
+                Console.WriteLine($"Signed in as {arg}: {Authentication.PlayerId}");
+                break;
             case "type":
                 // The object's name may hold spaces: the longest name that is an input field wins.
                 var words = arg.Split(' ');

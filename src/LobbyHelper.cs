@@ -44,6 +44,7 @@ public class LobbyHelper : NetworkBehaviour
         GlobalLobbiesUI.JoinLobby += JoinLobby;
         roomScreen.NextClicked += OnStart;
         roomScreen.BackClicked += LeaveOrDeleteLobby;
+        LobbyManager.LobbyConnectionLost += OnConnectionLost;
         NetworkObject.DestroyWithScene = true;
     }
 

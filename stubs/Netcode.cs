@@ -1,5 +1,5 @@
 // Stand-in for Netcode for GameObjects (Unity.Netcode) and its Unity Transport: one process, the
-// host only. Starting the host spawns the loaded scenes' network objects and connects client 0; an
+// host only. Each start makes a new scene manager, as a session does. Starting the host spawns the loaded scenes' network objects and connects client 0; an
 // RPC method called on the host simply runs; the network scene manager loads through
 // SceneManagement and raises the Load scene event with its AsyncOperation.
 using System;
@@ -25,7 +25,6 @@ namespace Unity.Netcode
         void Awake()
         {
             Singleton = this;
-            SceneManager = new NetworkSceneManager();
             DontDestroyOnLoad(gameObject);
             UnityEngine.SceneManagement.SceneManager.sceneLoaded += (scene, mode) => { if (IsListening) Spawn(scene); };
         }
@@ -36,6 +35,7 @@ namespace Unity.Netcode
         {
             if (IsListening) { Debug.LogWarning("Cannot start host while an instance is already running"); return false; }
             IsServer = IsHost = IsClient = IsListening = true;
+            SceneManager = new NetworkSceneManager();
             for (int i = 0; i < UnityEngine.SceneManagement.SceneManager.sceneCount; i++) Spawn(UnityEngine.SceneManagement.SceneManager.GetSceneAt(i));
             ConnectedClientsIds.Add(0);
             OnClientConnectedCallback?.Invoke(0);
@@ -47,6 +47,7 @@ namespace Unity.Netcode
         {
             if (IsListening) { Debug.LogWarning("Cannot start client while an instance is already running"); return false; }
             IsClient = IsListening = true;
+            SceneManager = new NetworkSceneManager();
             return true;
         }
 
@@ -55,6 +56,7 @@ namespace Unity.Netcode
             foreach (var id in ConnectedClientsIds.ToList()) OnClientDisconnectCallback?.Invoke(id);
             ConnectedClientsIds.Clear();
             IsServer = IsHost = IsClient = IsListening = false;
+            SceneManager = null;
             GetComponent<Transports.UTP.UnityTransport>()?.Shutdown();
         }
 

@@ -144,10 +144,10 @@ namespace UnityEngine
             foreach (var c in go.components.OfType<MonoBehaviour>().ToList()) Call(c, message);
         }
 
-        /// Forgets every object, scene, routine and service record, for a fresh start.
+        /// Destroys every object and forgets every scene, routine and service record, for a fresh start.
         public static void Reset()
         {
-            foreach (var c in components) c.destroyed = c.gameObject.destroyed = true;
+            foreach (var t in components.OfType<Transform>().Where(t => t.parent == null).ToList()) DestroyNow(t.gameObject);
             components.Clear();
             destroyQueue.Clear();
             coroutines.Clear();

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Gameplay;
@@ -19,12 +20,17 @@ public static class Support
 
     public static string LatestLog => Text("Log content/Log entry(Clone)");
 
-    /// Whether the in-game log shows that line.
-    public static bool Logged(string line)
+    /// The lines the in-game log shows, newest first.
+    public static List<string> LogLines
     {
-        var log = Host.Find("Log content").transform;
-        return Enumerable.Range(0, log.childCount).Any(i => log.GetChild(i).GetComponent<TMPro.TextMeshProUGUI>().text == line);
+        get
+        {
+            var log = Host.Find("Log content").transform;
+            return Enumerable.Range(0, log.childCount).Select(i => log.GetChild(i).GetComponent<TMPro.TextMeshProUGUI>().text).ToList();
+        }
     }
+
+    public static bool Logged(string line) => LogLines.Contains(line);
 
     public static Board GameBoard => GameManager.Current.board;
 
