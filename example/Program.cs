@@ -36,7 +36,8 @@ public static class Game
             case "screen": Console.Write(Screen()); break;
             case "profile":
                 // Another player signing in at this machine, or the first one again.
-                Authentication.Authenticate(arg, 1).Wait();
+                var signIn = Authentication.Authenticate(arg, 1);
+                while (!signIn.IsCompleted) Host.Frame();
                 Console.WriteLine($"Signed in as {arg}: {Authentication.PlayerId}");
                 break;
             case "type":

@@ -67,14 +67,13 @@ namespace Unity.Netcode
         }
     }
 
-    public enum SceneEventType { Load, Unload, LoadComplete }
+    public enum SceneEventType { Load }
 
     public class SceneEvent
     {
         public SceneEventType SceneEventType;
         public AsyncOperation AsyncOperation;
         public string SceneName;
-        public ulong ClientId;
     }
 
     public enum SceneEventProgressStatus { Started, ServerOnlyAction }

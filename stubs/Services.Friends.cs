@@ -23,7 +23,6 @@ namespace Unity.Services.Friends.Notifications
 {
     public interface IMessageReceivedEvent
     {
-        string UserId { get; }
         T GetMessageAs<T>();
     }
 }
@@ -116,7 +115,7 @@ namespace Unity.Services.Friends
         {
             if (!friends.Contains((me, memberId))) throw new RelationshipsServiceException("Messages go to friends only");
             if (services.TryGetValue(memberId, out var to))
-                to.MessageReceived?.Invoke(new Message { UserId = me, json = JsonSerializer.Serialize(message, Options) });
+                to.MessageReceived?.Invoke(new Message { json = JsonSerializer.Serialize(message, Options) });
             return Task.CompletedTask;
         }
 
@@ -125,7 +124,6 @@ namespace Unity.Services.Friends
         class Message : IMessageReceivedEvent
         {
             internal string json;
-            public string UserId { get; set; }
             public T GetMessageAs<T>() => JsonSerializer.Deserialize<T>(json, Options);
         }
     }

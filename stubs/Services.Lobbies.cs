@@ -22,7 +22,7 @@ namespace Unity.Services.Lobbies.Models
     public class DataObject
     {
         public enum VisibilityOptions { Public, Member, Private }
-        public enum IndexOptions { None, S1, S2, N1, N2 }
+        public enum IndexOptions { None, N1 }
         public VisibilityOptions Visibility;
         public string Value;
         public IndexOptions Index;
@@ -49,8 +49,8 @@ namespace Unity.Services.Lobbies.Models
 
     public class QueryFilter
     {
-        public enum FieldOptions { AvailableSlots, MaxPlayers, Name, IsLocked, N1, N2, S1, S2 }
-        public enum OpOptions { EQ, NE, LT, LE, GT, GE, CONTAINS }
+        public enum FieldOptions { AvailableSlots, IsLocked, N1 }
+        public enum OpOptions { EQ, GT }
         public FieldOptions Field;
         public string Value;
         public OpOptions Op;
@@ -63,7 +63,7 @@ namespace Unity.Services.Lobbies.Models
     public class JoinLobbyByIdOptions { public Player Player; }
     public class JoinLobbyByCodeOptions { public Player Player; }
     public class QuickJoinLobbyOptions { public List<QueryFilter> Filter; public Player Player; }
-    public class UpdateLobbyOptions { public string Name, HostId; public int? MaxPlayers; public bool? IsPrivate, IsLocked; }
+    public class UpdateLobbyOptions { public string Name, HostId; public int? MaxPlayers; public bool? IsLocked; }
 }
 
 namespace Unity.Services.Lobbies
@@ -105,19 +105,12 @@ namespace Unity.Services.Lobbies
             string value = f.Field switch
             {
                 QueryFilter.FieldOptions.AvailableSlots => lobby.AvailableSlots.ToString(),
-                QueryFilter.FieldOptions.MaxPlayers => lobby.MaxPlayers.ToString(),
-                QueryFilter.FieldOptions.Name => lobby.Name,
                 QueryFilter.FieldOptions.IsLocked => lobby.IsLocked ? "1" : "0",
-                _ => lobby.Data.Values.FirstOrDefault(d => d.Index.ToString() == f.Field.ToString())?.Value
+                _ => lobby.Data.Values.FirstOrDefault(d => d.Index == DataObject.IndexOptions.N1)?.Value
             };
             if (value == null) return false;
-            int c = double.TryParse(value, out var a) && double.TryParse(f.Value, out var b) ? a.CompareTo(b) : string.CompareOrdinal(value, f.Value);
-            return f.Op switch
-            {
-                QueryFilter.OpOptions.EQ => c == 0, QueryFilter.OpOptions.NE => c != 0, QueryFilter.OpOptions.LT => c < 0,
-                QueryFilter.OpOptions.LE => c <= 0, QueryFilter.OpOptions.GT => c > 0, QueryFilter.OpOptions.GE => c >= 0,
-                _ => value.Contains(f.Value)
-            };
+            int c = double.Parse(value).CompareTo(double.Parse(f.Value));
+            return f.Op == QueryFilter.OpOptions.EQ ? c == 0 : c > 0;
         }
 
         IEnumerable<Lobby> Open(List<QueryFilter> filters) =>
@@ -157,7 +150,6 @@ namespace Unity.Services.Lobbies
             lobby.Name = options.Name ?? lobby.Name;
             lobby.MaxPlayers = options.MaxPlayers ?? lobby.MaxPlayers;
             lobby.HostId = options.HostId ?? lobby.HostId;
-            lobby.IsPrivate = options.IsPrivate ?? lobby.IsPrivate;
             lobby.IsLocked = options.IsLocked ?? lobby.IsLocked;
             lobby.LastUpdated = DateTime.UtcNow;
             return Task.FromResult(lobby);

@@ -410,11 +410,10 @@ namespace UnityEngine
         public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
     }
 
+    /// Nothing here stores preferences, so every key reads its default.
     public static class PlayerPrefs
     {
-        static readonly Dictionary<string, string> values = new();
-        public static string GetString(string key, string defaultValue = "") => values.TryGetValue(key, out var v) ? v : defaultValue;
-        public static void SetString(string key, string value) => values[key] = value;
+        public static string GetString(string key, string defaultValue = "") => defaultValue;
     }
 
     public static class LayerMask
