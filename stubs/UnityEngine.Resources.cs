@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's Resources folder: Resources.Load reads a prefab written as JSON
 // under the output folder's Resources/ and builds the GameObject asset it describes.
-// A prefab node: name, tag, layer, position, active, components (type name -> field values),
+// A prefab node: name, tag, layer, position, components (type name -> field values),
 // children; a child may be {"prefab": "path", ...overrides}. Field values: numbers, strings,
 // enum names, [x,y(,z)] vectors, [r,g,b,a] colours (or materials), "#path" for an object or
 // component inside the same prefab ("#" is its root), "@path" for another Resources asset,
@@ -58,7 +58,6 @@ namespace UnityEngine
                     case "tag": go.tag = p.Value.GetString(); break;
                     case "layer": go.layer = LayerMask.NameToLayer(p.Value.GetString()); break;
                     case "position": go.transform.localPosition = (Vector3)Parse(p.Value, typeof(Vector3), root); break;
-                    case "active": go.SetActive(p.Value.GetBoolean()); break;
                     case "components":
                         foreach (var c in p.Value.EnumerateObject())
                         {

@@ -145,7 +145,7 @@ public class GameplayTests
         PlaceDrawnTile();
         Run("click Skip");
         Assert.Equal("Ann", Manager.CurrentPlayer.Name);
-        Assert.Equal(8, Manager.Players.Sum(p => p.MeeplesLeft) / 2);
+        Assert.All(Manager.Players, p => Assert.Equal(8, p.MeeplesLeft));
     }
 
     [Fact]

@@ -18,13 +18,17 @@ using static Support;
 
 public class OnlineTests
 {
-    static T Await<T>(Task<T> task)
+    static void Await(Task task)
     {
         while (!task.IsCompleted) Host.Frame();
-        return task.Result;
+        task.GetAwaiter().GetResult();
     }
 
-    static void Await(Task task) => Await(task.ContinueWith(t => t.Exception == null));
+    static T Await<T>(Task<T> task)
+    {
+        Await((Task)task);
+        return task.Result;
+    }
 
     static string SignIn(string profile, string name = null)
     {
