@@ -62,7 +62,10 @@ public class LobbyHelper : NetworkBehaviour
         
         // NetworkManager may already be torn down during shutdown, so each unsubscribe is guarded.
         if(NetworkManager.Singleton != null)
+        {
+            NetworkManager.Singleton.OnClientConnectedCallback -= OnClientConnectedCallback;
             NetworkManager.Singleton.OnClientDisconnectCallback -= OnClientDisconnectCallback;
+        }
         
         if(NetworkManager != null)
             if(NetworkManager.SceneManager != null)
@@ -89,11 +92,11 @@ public class LobbyHelper : NetworkBehaviour
 
         try
         {
-            // Authentication failures are only logged. AuthenticatePlayer still runs afterwards
-            // with whatever ID and name the service holds.
+            // Authentication failures are logged and passed on to the caller, so AuthenticatePlayer
+            // runs only for a signed-in player.
             await Authentication.Authenticate(serviceProfileName, 5);    
         
-        }catch(Exception e){ Debug.Log(e); }
+        }catch(Exception e){ Debug.Log(e); throw; }
         
         
         Debug.Log ("Service Profile NameText" +" "+ serviceProfileName);

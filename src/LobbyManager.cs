@@ -278,6 +278,8 @@ public static class LobbyManager
         catch (Exception e)
         {
             Debug.LogError(e);
+            // A lobby joined before the relay failed is left again.
+            if (InLobby) await LeaveLobbyAsync();
             return null;
         }
     }
@@ -309,6 +311,8 @@ public static class LobbyManager
         catch (Exception e)
         {
             Debug.LogError(e);
+            // A lobby joined before the relay failed is left again.
+            if (InLobby) await LeaveLobbyAsync();
             return null;
         }
     }
@@ -431,13 +435,22 @@ public static class LobbyManager
         await Task.Delay(1000 * ReconnectionRate);
         while (!reconnectionSource.IsCancellationRequested && reconnectionTime > 0)
         {
-            var fetchedLobby = await LobbyService.Instance.ReconnectToLobbyAsync(CurrentLobby.Id);
-
-            if (fetchedLobby != null)
+            try
             {
-                LobbyConnectionFound?.Invoke();
-                // The loop still waits one more delay before it sees the cancel and exits.
-                reconnectionSource.Cancel();
+                var fetchedLobby = await LobbyService.Instance.ReconnectToLobbyAsync(CurrentLobby.Id);
+
+                if (fetchedLobby != null)
+                {
+                    CurrentLobby = fetchedLobby;
+                    LobbyConnectionFound?.Invoke();
+                    // The loop still waits one more delay before it sees the cancel and exits.
+                    reconnectionSource.Cancel();
+                }
+            }
+            catch (Exception e)
+            {
+                // A failed attempt is tried again after the delay.
+                Debug.LogError(e);
             }
 
             await Task.Delay(1000 * ReconnectionRate);
@@ -456,10 +469,11 @@ public static class LobbyManager
     /// </summary>
     static async void PeriodicallyRefreshLobby(bool isHost = false)
     {
-        updateLobbySource = new();
+        // Kept locally, so a later call's new source does not revive this loop once cancelled.
+        var source = updateLobbySource = new();
         await Task.Delay(1000 * LobbyRefreshRate);
         // The loop also ends once CurrentLobby is cleared, as it is after leaving.
-        while (!updateLobbySource.IsCancellationRequested && CurrentLobby != null)
+        while (!source.IsCancellationRequested && CurrentLobby != null)
         {
             try
             {
@@ -479,7 +493,7 @@ public static class LobbyManager
             {
                 // Cancelling ends the loop, so one failed fetch stops refreshing for good until
                 // the method is called again.
-                updateLobbySource.Cancel();
+                source.Cancel();
                 LobbyConnectionLost?.Invoke();
                 Debug.LogError(e);
 
@@ -499,8 +513,9 @@ public static class LobbyManager
     /// </summary>
     static async Task Heartbeat()
     {
-        heartbeatSource = new();
-        while (!heartbeatSource.IsCancellationRequested && CurrentLobby != null)
+        // Kept locally, so a later call's new source does not revive this loop once cancelled.
+        var source = heartbeatSource = new();
+        while (!source.IsCancellationRequested && CurrentLobby != null)
         {
             await Lobbies.Instance.SendHeartbeatPingAsync(CurrentLobby.Id);
             await Task.Delay(1000 * HeartbeatInterval);

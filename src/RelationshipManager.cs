@@ -125,14 +125,14 @@ public class RelationshipManager : MonoBehaviour {
     }
 
     /// <summary>
-    /// Returns true only if the result is a pending request; any other relationship type returns
-    /// false even though the call succeeded. Only RelationshipsServiceException is caught here.
+    /// Returns true if the result is a pending request, or a friendship when that player had
+    /// already asked. Only RelationshipsServiceException is caught here.
     /// </summary>
     private async Task<bool> SendFriendRequest(string playerId) {
         try {
             var newRelationship = await FriendsService.Instance.AddFriendAsync(playerId);
             Debug.Log($"Friend request sent to {playerId}.");
-            return newRelationship.Type == RelationshipType.FriendRequest;
+            return newRelationship.Type == RelationshipType.FriendRequest || newRelationship.Type == RelationshipType.Friend;
         }
         catch (RelationshipsServiceException e) {
             Debug.Log($"Failed to Request {playerId} - {e}.");
@@ -185,9 +185,11 @@ public class RelationshipManager : MonoBehaviour {
     
     private async void AcceptRequest(string playerId) {
         try {
-            // SendFriendRequest catches service errors itself and returns false, so the log and
-            // refresh below run whether it succeeded or not.
-            await SendFriendRequest(playerId);
+            // SendFriendRequest catches service errors itself and returns false instead.
+            if (!await SendFriendRequest(playerId)) {
+                Debug.Log($"Failed to accept request from {playerId}.");
+                return;
+            }
             Debug.Log($"Friend request from {playerId} was accepted.");
             UpdateRequestsView();
             UpdateFriendsView();

@@ -89,6 +89,20 @@ public class GameplayTests
     }
 
     [Fact]
+    public void DrawWithNoFittingTileLeftKeepsTheTileToBeTossed()
+    {
+        StartLocalGame("Ann", "Bob");
+        GameBoard.nextPositions.Clear();
+        GameBoard.nextPositions.Add(new Vector3(0, 1));
+        DeckOf(20, 21);
+        Run("click Draw tile");
+        Assert.Empty(GameBoard.highlightedTiles);
+        Assert.Equal(1, GameBoard.Deck.CardsLeft);
+        Run("click Toss");
+        Assert.Equal("Bob", Manager.CurrentPlayer.Name);
+    }
+
+    [Fact]
     public void MeepleIsDrawnDraggedAndPlacedOnAFreeArea()
     {
         StartLocalGame("Ann", "Bob");
@@ -246,6 +260,8 @@ public class GameplayTests
         var start = GameBoard.tileObjects[0].GetComponent<Tile>();
         Run("click Show graphs");
         Assert.All(start.Vertices, v => Assert.True(v.gameObject.activeSelf));
+        Run("click Field 0");
+        Assert.Equal(start.vertices[Tile.Side.Top].Graph.ID.ToString(), Text("Field 0/Label"));
         Run("click Hide graphs");
         Assert.All(start.Vertices, v => Assert.False(v.gameObject.activeSelf));
         Run("click Print graphs");

@@ -85,11 +85,12 @@ public class OnlineTests
     {
         Game.Start();
         string me = Authentication.PlayerId;
-        foreach (var profile in new[] { "bea", "cid" })
+        foreach (var profile in new[] { "bea", "cid", "eve" })
         {
             SignIn(profile, profile);
             Await(FriendsService.Instance.AddFriendAsync(me));
         }
+        string eve = Authentication.PlayerId;
         SignIn("player");
         string dan = SignIn("dan", "dan");
         SignIn("player");
@@ -103,6 +104,9 @@ public class OnlineTests
 
         Run("type Friend code nobody", "click Add friend");
         Assert.Equal("Failed to send", Text("Dialog panel/Message"));
+        Run("click OK", $"type Friend code {eve}", "click Add friend");
+        Assert.Equal("Request sent", Text("Dialog panel/Message"));
+        Assert.Contains(FriendsService.Instance.Friends, f => f.Member.Id == eve);
         Run("click OK", $"type Friend code {dan}", "click Add friend");
         Assert.Equal("Request sent", Text("Dialog panel/Message"));
         SignIn("dan");
@@ -238,6 +242,15 @@ public class OnlineTests
         Run("click Waiting room/Back", "wait 10.1", "click Quick join");
         Assert.Equal("No open lobby was found.", Text("Dialog panel/Message"));
         Assert.NotNull(Host.Find("Quick join icon"));
+
+        // A lobby that has no relay code is left again at once.
+        SignIn("bea");
+        var bare = Await(Lobbies.Instance.CreateLobbyAsync("Bare", 4));
+        SignIn("player");
+        Run("click OK", "wait 10.1", "click Quick join");
+        Assert.Equal("No open lobby was found.", Text("Dialog panel/Message"));
+        Assert.Single(bare.Players);
+        Assert.Null(LobbyManager.CurrentLobby);
     }
 
     [Fact]
@@ -269,6 +282,23 @@ public class OnlineTests
         Assert.NotNull(Host.Find("Waiting room"));
         Run("click OK");
         Assert.Null(Host.Find("Waiting room"));
+    }
+
+    [Fact]
+    public void ReconnectingTriesAgainAfterAFailedAttempt()
+    {
+        StartMenu(6);
+        CreateLobbyThroughTheMenu();
+        bool found = false;
+        Action onFound = () => found = true;
+        LobbyManager.LobbyConnectionFound += onFound;
+        AuthenticationService.Instance.SignOut();
+        LobbyManager.PeriodicallyReconnectToLobby();
+        Run("wait 2.5");
+        SignIn("player");
+        Run("wait 2");
+        LobbyManager.LobbyConnectionFound -= onFound;
+        Assert.True(found);
     }
 
     static void StartOnlineGame()

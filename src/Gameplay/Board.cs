@@ -49,6 +49,8 @@ namespace Gameplay
         public List<GameObject> highlightedTiles = new List<GameObject>();
         public CardDeck Deck { get; set; }
         public List<Graph> Graphs { get; } = new List<Graph>();
+        // Tile types drawn for this turn that fit no open position.
+        private readonly HashSet<int> unfitTiles = new HashSet<int>();
 
         public void Initialize()
         {
@@ -273,9 +275,11 @@ namespace Gameplay
 
             HighlightAvailablePos();
             // If no highlighted position accepts the drawn tile it is returned to the deck and
-            // another is drawn; this repeats until one fits, so a deck with no fitting tile left
-            // never stops drawing.
-            if (highlightedTiles.Count == 0) RedrawTile();
+            // another is drawn; this repeats until one fits or no type left in the deck is untried,
+            // and then the player keeps the tile and can only toss it.
+            if (highlightedTiles.Count == 0) unfitTiles.Add(tileNum);
+            if (highlightedTiles.Count == 0 && Deck.HoldsOtherThan(unfitTiles)) RedrawTile();
+            else unfitTiles.Clear();
         }
 
         private void HighlightAvailablePos()
@@ -316,7 +320,9 @@ namespace Gameplay
             currentTile.InitInstance(_tileNum);
 
             HighlightAvailablePos();
-            if (highlightedTiles.Count == 0) RedrawTile();
+            if (highlightedTiles.Count == 0) unfitTiles.Add(_tileNum);
+            if (highlightedTiles.Count == 0 && Deck.HoldsOtherThan(unfitTiles)) RedrawTile();
+            else unfitTiles.Clear();
 
             return currentTile;
         }

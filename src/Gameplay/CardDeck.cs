@@ -120,5 +120,12 @@ namespace Gameplay {
         public void ReturnTile(int tileNum) {
             fullDeck.Add(tileNum);
         }
+
+        /// <summary>
+        /// Whether the deck holds a card of a type not among the given ones
+        /// </summary>
+        public bool HoldsOtherThan(ICollection<int> tileNums) {
+            return fullDeck.Any(tileNum => !tileNums.Contains(tileNum));
+        }
     }
 }

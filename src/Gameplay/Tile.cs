@@ -186,7 +186,7 @@ namespace Gameplay {
             if (Placed) return;
             FindNext();
             foreach (Side side in Neighbours.Keys) {
-                if (Neighbours[side].Neighbours.ContainsKey(Opposite(side))) {
+                if (!Neighbours[side].Neighbours.ContainsKey(Opposite(side))) {
                     Neighbours[side].Neighbours.Add(Opposite(side), this);
                 }
                 else

@@ -41,6 +41,7 @@ namespace Gameplay
         private static int idGen = 1000;
         public int ID { get; protected set; }
 
+        [SerializeField]
         private TextMeshProUGUI edgesText;
 
         public LineRenderer linePrefab;
@@ -227,7 +228,7 @@ namespace Gameplay
             outline.gameObject.SetActive(false);
             outline.sortingLayerName = "Meeples";
             sr.sortingLayerName = "Meeples";
-            // The label may not be set, so a failure here is swallowed to let deselection finish.
+            // A failure here is swallowed to let deselection finish.
             try
             {
                 edgesText.gameObject.SetActive(false);
