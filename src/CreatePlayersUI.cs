@@ -75,17 +75,17 @@ public class CreatePlayersUI : MonoBehaviour
 
         for (int i = 0; i < playerCount; i++)
         {
-            TMP_InputField temp = playerNames[i].nameInput;
+            TMP_InputField nameInput = playerNames[i].nameInput;
 
             // Blank or whitespace names get a default numbered from zero, so the first unnamed
             // slot becomes "Player 0".
-            if (temp.text.IsNullOrWhitespace())
+            if (nameInput.text.IsNullOrWhitespace())
             {
                 names.Add("Player " + i.ToString());
             }
             else
             {
-                names.Add(temp.text);
+                names.Add(nameInput.text);
             }
         }
 

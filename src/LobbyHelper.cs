@@ -142,10 +142,10 @@ public class LobbyHelper : NetworkBehaviour
             // Derives a fallback name from the player ID hash. Multiplying by its own sign makes
             // it non-negative, and dividing by 100000 shortens it. For example, a hash of
             // 123456789 gives "Player 1234".
-            var startChar = playerId.GetHashCode();
-            startChar *= Math.Sign(startChar);
-            startChar /= 100000;
-            playerName = $"Player {startChar}";
+            var nameNumber = playerId.GetHashCode();
+            nameNumber *= Math.Sign(nameNumber);
+            nameNumber /= 100000;
+            playerName = $"Player {nameNumber}";
         }
 
         localPlayer.ID.Value = playerId;
@@ -269,7 +269,7 @@ public class LobbyHelper : NetworkBehaviour
     {
         try
         {
-            await LobbyManager.UpdateLobbyLobbyDataAsync(LobbyManager.CurrentLobby.Id, LobbyManager.CurrentLobby.Name, LobbyManager.CurrentLobby.Players.Count);
+            await LobbyManager.UpdateLobbyDataAsync(LobbyManager.CurrentLobby.Id, LobbyManager.CurrentLobby.Name, LobbyManager.CurrentLobby.Players.Count);
             // Takes the player count after the lobby data update succeeds. If the update throws,
             // the count and the scene load are both skipped.
             GameManager.expectedPlayerCount = LobbyManager.CurrentLobby.Players.Count;

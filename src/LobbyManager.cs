@@ -320,7 +320,7 @@ public static class LobbyManager
     #endregion
     #region lobby_modify
 
-    public static async Task UpdateLobbyLobbyDataAsync(string lobbyId, string lobbyName, int maxPlayers)
+    public static async Task UpdateLobbyDataAsync(string lobbyId, string lobbyName, int maxPlayers)
     {
         var options = new UpdateLobbyOptions()
         {

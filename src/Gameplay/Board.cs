@@ -167,12 +167,12 @@ namespace Gameplay
 
         private void Awake()
         {
-            // Despite the variable name, write access is given to the owner; the owner writes the
-            // live drag position and every peer reads it.
-            NetworkVariableWritePermission serverWritePermission = NetworkVariableWritePermission.Owner;
+            // Write access is given to the owner; the owner writes the live drag position and every
+            // peer reads it.
+            NetworkVariableWritePermission ownerWritePermission = NetworkVariableWritePermission.Owner;
 
-            tileData = new NetworkVariable<TileNetworkData>(new TileNetworkData { }, NetworkVariableReadPermission.Everyone, serverWritePermission);
-            meepleData = new NetworkVariable<MeepleNetworkData>(new MeepleNetworkData { }, NetworkVariableReadPermission.Everyone, serverWritePermission);
+            tileData = new NetworkVariable<TileNetworkData>(new TileNetworkData { }, NetworkVariableReadPermission.Everyone, ownerWritePermission);
+            meepleData = new NetworkVariable<MeepleNetworkData>(new MeepleNetworkData { }, NetworkVariableReadPermission.Everyone, ownerWritePermission);
 
             // The deck is shuffled and the start tile is placed in Awake, before any network spawn
             // or Start.
@@ -284,15 +284,15 @@ namespace Gameplay
 
         private void HighlightAvailablePos()
         {
-            List<Vector3> accesiblePos = new List<Vector3>();
+            List<Vector3> accessiblePositions = new List<Vector3>();
             foreach (Vector3 position in nextPositions)
             {
                 if (currentTile.CheckPlacementAt(position))
                 {
-                    accesiblePos.Add(position);
+                    accessiblePositions.Add(position);
                 }
             }
-            foreach (Vector3 position in accesiblePos)
+            foreach (Vector3 position in accessiblePositions)
             {
                 GameObject obj = Instantiate(highlightedPositionPrefab, position, Quaternion.identity, this.transform);
                 highlightedTiles.Add(obj);
@@ -518,7 +518,7 @@ namespace Gameplay
         {
             // Clients receive the player index rather than the name, so each peer looks up the
             // same player itself.
-            PullMeeple_ClientRpc(GameManager.Current.currentPayerIndex);
+            PullMeeple_ClientRpc(GameManager.Current.currentPlayerIndex);
             GameManager.Current.MoveToNextState();
         }
 

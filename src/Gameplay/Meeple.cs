@@ -114,9 +114,9 @@ namespace Gameplay {
             var newPlace = tile.Vertices.First();
             for (int i = 1; i < tile.Vertices.Count; i++) {
                 Vertex currentVertex = tile.Vertices.ElementAt(i);
-                double tmp = (currentVertex.transform.position - transform.position).sqrMagnitude;
-                if (tmp < dist) {
-                    dist = tmp;
+                double currentDist = (currentVertex.transform.position - transform.position).sqrMagnitude;
+                if (currentDist < dist) {
+                    dist = currentDist;
                     newPlace = currentVertex;
                 }
             }

@@ -132,9 +132,9 @@ namespace Gameplay
         {
             if (obj == null) return 1;
 
-            Vertex edge = obj as Vertex;
-            if (edge != null)
-                return ID.CompareTo(edge.ID);
+            Vertex other = obj as Vertex;
+            if (other != null)
+                return ID.CompareTo(other.ID);
             else
                 throw new ArgumentException("Object is not a Vertex");
         }

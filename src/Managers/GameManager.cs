@@ -39,8 +39,8 @@ namespace Managers
         public List<GameObject> stageButtons = new List<GameObject>();
 
         public List<Player> Players { get; } = new List<Player>();
-        public int currentPayerIndex;
-        public Player CurrentPlayer => Players[currentPayerIndex];
+        public int currentPlayerIndex;
+        public Player CurrentPlayer => Players[currentPlayerIndex];
         public State CurrentState { get; private set; }
 
         public event Action OnGameStart;
@@ -103,7 +103,7 @@ namespace Managers
 
         private void StartGame()
         {
-            currentPayerIndex = 0;
+            currentPlayerIndex = 0;
             SetState(State.DrawTile);
             OnGameStart?.Invoke();
         }
@@ -130,7 +130,7 @@ namespace Managers
                 return;
             }
 
-            currentPayerIndex = (currentPayerIndex + 1) % Players.Count;
+            currentPlayerIndex = (currentPlayerIndex + 1) % Players.Count;
             SetState(State.DrawTile);
         }
 
