@@ -95,8 +95,8 @@ public static class LobbyManager
         var codeAllocation = await RelayService.Instance.GetJoinCodeAsync(allocation.AllocationId);
         var playerId = Authentication.PlayerId;
 
-        // "j" holds the relay join code and only members can read it. "t" is the game type as a
-        // public value indexed as N1, which quick-join filters match against.
+        // JoinKey holds the relay join code and only members can read it. GameTypeKey is the game
+        // type as a public value indexed as N1, which quick-join filters match against.
         CreateLobbyOptions options = new()
         {
             IsPrivate = data.IsPrivate,
@@ -104,12 +104,12 @@ public static class LobbyManager
             Data = new Dictionary<string, DataObject>()
             {
                 {
-                    "j", new DataObject(
+                    Constants.JoinKey, new DataObject(
                         visibility: DataObject.VisibilityOptions.Member,
                         value: codeAllocation)
                 },
                 {
-                    "t", new DataObject(
+                    Constants.GameTypeKey, new DataObject(
                         visibility: DataObject.VisibilityOptions.Public,
                         value: ((int)data.Type).ToString(),
                         index: DataObject.IndexOptions.N1)
@@ -145,7 +145,7 @@ public static class LobbyManager
             Data = new Dictionary<string, DataObject>()
             {
                 {
-                    "t", new DataObject(
+                    Constants.GameTypeKey, new DataObject(
                         visibility: DataObject.VisibilityOptions.Public,
                         value: ((int)data.Type).ToString(),
                         index: DataObject.IndexOptions.N1)
@@ -265,9 +265,9 @@ public static class LobbyManager
                 CurrentLobby = await LobbyService.Instance.JoinLobbyByCodeAsync(lobbyCode, options);
             }
 
-            // The relay join code is read from the member-only "j" entry, so it is only available
+            // The relay join code is read from the member-only JoinKey entry, so it is only available
             // after the lobby join above succeeds.
-            JoinAllocation allocation = await RelayService.Instance.JoinAllocationAsync(CurrentLobby.Data["j"].Value);
+            JoinAllocation allocation = await RelayService.Instance.JoinAllocationAsync(CurrentLobby.Data[Constants.JoinKey].Value);
 
             Transport.SetClientRelayData(allocation.RelayServer.IpV4, (ushort)allocation.RelayServer.Port,
                 allocation.AllocationIdBytes, allocation.Key, allocation.ConnectionData, allocation.HostConnectionData, false);
@@ -301,7 +301,7 @@ public static class LobbyManager
             };
 
             CurrentLobby = await LobbyService.Instance.QuickJoinLobbyAsync(options);
-            JoinAllocation allocation = await RelayService.Instance.JoinAllocationAsync(CurrentLobby.Data["j"].Value);
+            JoinAllocation allocation = await RelayService.Instance.JoinAllocationAsync(CurrentLobby.Data[Constants.JoinKey].Value);
 
             Transport.SetClientRelayData(allocation.RelayServer.IpV4, (ushort)allocation.RelayServer.Port,
                 allocation.AllocationIdBytes, allocation.Key, allocation.ConnectionData, allocation.HostConnectionData, false);

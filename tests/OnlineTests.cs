@@ -48,8 +48,8 @@ public class OnlineTests
             Player = new Unity.Services.Lobbies.Models.Player(id, new Dictionary<string, PlayerDataObject> { ["DisplayName"] = new(PlayerDataObject.VisibilityOptions.Member, profile) }),
             Data = new Dictionary<string, DataObject>
             {
-                ["j"] = new(DataObject.VisibilityOptions.Member, Await(RelayService.Instance.GetJoinCodeAsync(allocation.AllocationId))),
-                ["t"] = new(DataObject.VisibilityOptions.Public, ((int)type).ToString(), DataObject.IndexOptions.N1)
+                [Constants.JoinKey] = new(DataObject.VisibilityOptions.Member, Await(RelayService.Instance.GetJoinCodeAsync(allocation.AllocationId))),
+                [Constants.GameTypeKey] = new(DataObject.VisibilityOptions.Public, ((int)type).ToString(), DataObject.IndexOptions.N1)
             }
         };
         var lobby = Await(Lobbies.Instance.CreateLobbyAsync(name, size, options));
@@ -196,8 +196,8 @@ public class OnlineTests
         Assert.Null(Host.Find("Create screen"));
         var lobby = LobbyManager.CurrentLobby;
         Assert.Equal(4, lobby.MaxPlayers);
-        Assert.Equal("0", lobby.Data["t"].Value);
-        Assert.NotNull(Await(RelayService.Instance.JoinAllocationAsync(lobby.Data["j"].Value)));
+        Assert.Equal("0", lobby.Data[Constants.GameTypeKey].Value);
+        Assert.NotNull(Await(RelayService.Instance.JoinAllocationAsync(lobby.Data[Constants.JoinKey].Value)));
         Assert.True(NetworkManager.Singleton.IsHost);
         Assert.NotNull(Host.Find("Waiting room/Next"));
     }
