@@ -1,6 +1,6 @@
 public class Constants
 {
-    public const string PlayerName = "Player NameText";
+    public const string PlayerName = "Player Name";
     /// <summary>
     /// Keys are matched by exact string, so renaming one changes every lookup.
     /// </summary>

@@ -99,7 +99,7 @@ public class LobbyHelper : NetworkBehaviour
         }catch(Exception e){ Debug.Log(e); throw; }
         
         
-        Debug.Log ("Service Profile NameText" +" "+ serviceProfileName);
+        Debug.Log ("Service Profile Name" +" "+ serviceProfileName);
         Debug.Log ("Player ID" +" "+ Authentication.PlayerId);
         
         AuthenticatePlayer();
@@ -122,7 +122,7 @@ public class LobbyHelper : NetworkBehaviour
         if (String.IsNullOrWhiteSpace(playerName))
         {
             ConfirmationDialog.InitializeOK_Static(LocalizationSettings.StringDatabase.GetLocalizedString("StringTable", "name_empty"), null);
-            Debug.Log($"Empty NameText not allowed.");
+            Debug.Log("Empty Name not allowed.");
             return;
         }
 
@@ -180,9 +180,7 @@ public class LobbyHelper : NetworkBehaviour
     {
         try
         {
-            var type = GameType.Regular;
-            
-            var task = LobbyManager.QuickJoinLobbyAsync(localPlayer, type);
+            var task = LobbyManager.QuickJoinLobbyAsync(localPlayer, GameType.Regular);
             
             // The icon is hidden so the loading indicator can take its place at the icon's
             // position.
@@ -262,7 +260,7 @@ public class LobbyHelper : NetworkBehaviour
 
         LobbyManager.LeaveOrDeleteLobbyAsync();
 
-        Debug.Log($"Left Lobby");
+        Debug.Log("Left Lobby");
     }
 
     async void OnStart()
@@ -312,17 +310,17 @@ public class LobbyHelper : NetworkBehaviour
         // newly loaded scene.
         GameManager.Current.OnGameStart += OnGameStart;
         
-        Debug.Log($"Waiting for the game to start (Ping-Pong)");
+        Debug.Log("Waiting for the game to start (Ping-Pong)");
 
         // Holds the loading screen until GameManager raises OnGameStart. Loading alone is not
         // treated as started.
         yield return new WaitUntil(() => gameStarted);
         
-        Debug.Log($"Game started, unloading the scene");
+        Debug.Log("Game started, unloading the scene");
         
         // The gameplay scene was loaded additively, so scene index 0 is the one open before it.
         // That scene is unloaded only once the game is running.
-        UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(0));
+        SceneManager.UnloadSceneAsync(SceneManager.GetSceneAt(0));
         
         GameManager.Current.OnGameStart -= OnGameStart;
         
@@ -338,15 +336,12 @@ public class LobbyHelper : NetworkBehaviour
     
     void SceneManager_OnSceneEvent(SceneEvent sceneEvent)
     {
-        var sceneEventType = sceneEvent.SceneEventType;
-            
-        switch (sceneEventType)
+        switch (sceneEvent.SceneEventType)
         {
             // Only Load events start progress reporting. Every other scene event is ignored.
             case SceneEventType.Load:
                 {
-                    var asyncOperation = sceneEvent.AsyncOperation;
-                    LoadingGameplaySceneAsync(asyncOperation);
+                    LoadingGameplaySceneAsync(sceneEvent.AsyncOperation);
                     break;
                 }
         }

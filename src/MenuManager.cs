@@ -47,7 +47,7 @@ public class MenuManager : MonoBehaviour
         }
         catch (Exception e)
         {
-            Carcassonne.Debug.LogError($"Error signing in");
+            Carcassonne.Debug.LogError("Error signing in");
         }
         
         progressValue += 50;

@@ -183,8 +183,7 @@ namespace Gameplay
             Visualize();
             this.gameObject.SetActive(true);
             // The Tiles layer makes the area receive mouse events again.
-            var layer = LayerMask.NameToLayer("Tiles");
-            this.gameObject.layer = layer;
+            this.gameObject.layer = LayerMask.NameToLayer("Tiles");
             foreach (LineRenderer line in edgesLines)
             {
                 line.gameObject.SetActive(true);
@@ -199,8 +198,7 @@ namespace Gameplay
             gameObject.SetActive(false);
             // Moving to this layer keeps hidden areas out of mouse raycasts, so they cannot be
             // hovered or clicked.
-            var layer = LayerMask.NameToLayer("Ignore Raycast");
-            this.gameObject.layer = layer;
+            this.gameObject.layer = LayerMask.NameToLayer("Ignore Raycast");
             foreach (LineRenderer line in edgesLines)
             {
                 line.gameObject.SetActive(false);

@@ -39,7 +39,7 @@ namespace Managers
             // loaded one.
             GameManager.newGame = true;
 
-            LoadingScreen.Show_Static((SceneManager.LoadSceneAsync("GameplayScene")));
+            LoadingScreen.Show_Static(SceneManager.LoadSceneAsync("GameplayScene"));
         }
 
         public static void LoadGame(SaveData save)
@@ -48,7 +48,7 @@ namespace Managers
             GameManager.newGame = false;
 
             Debug.Log("Begin load.");
-            LoadingScreen.Show_Static((SceneManager.LoadSceneAsync("GameplayScene")));
+            LoadingScreen.Show_Static(SceneManager.LoadSceneAsync("GameplayScene"));
         }
     }
 }
