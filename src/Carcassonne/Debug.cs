@@ -78,8 +78,8 @@ namespace Carcassonne
         {
             // The world position is turned into screen coordinates so the UI text sits over that
             // point.
-            var p = Camera.main.WorldToScreenPoint(position);
-            var textObj = Instantiate(simpleText.gameObject, p, Quaternion.identity, transform);
+            var screenPoint = Camera.main.WorldToScreenPoint(position);
+            var textObj = Instantiate(simpleText.gameObject, screenPoint, Quaternion.identity, transform);
             var myText = textObj.GetComponent<TextMeshProUGUI>();
             myText.text = toLog.ToString();
             return myText;

@@ -201,10 +201,9 @@ namespace Gameplay {
                 // Road edges also link the corner vertices on both sides of the road with the
                 // neighbour's matching corners.
                 if (vertices[side].Type == AreaType.Road) {
-                    Side[] cur = OppositeSubSidesInDir(side);
-                    foreach (Side val in cur) {
-                        Side sub = SubSideInDir(side, val);
-                        ConnectVertices(vertices[sub], Neighbours[side].vertices[val]);
+                    foreach (Side neighbourSub in OppositeSubSidesInDir(side)) {
+                        Side sub = SubSideInDir(side, neighbourSub);
+                        ConnectVertices(vertices[sub], Neighbours[side].vertices[neighbourSub]);
                     }
                 }
             }
