@@ -48,7 +48,7 @@ public static class Scenes
     static TMP_InputField InputField(string name, Transform parent, Action<string> onEndEdit = null)
     {
         var field = Add<TMP_InputField>(name, parent);
-        if (onEndEdit != null) field.onEndEdit.AddListener(s => onEndEdit(s));
+        if (onEndEdit != null) field.onEndEdit.AddListener(onEndEdit);
         return field;
     }
 

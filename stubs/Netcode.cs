@@ -1,7 +1,8 @@
 // Stand-in for Netcode for GameObjects (Unity.Netcode) and its Unity Transport: one process, the
-// host only. Each start makes a new scene manager, as a session does. Starting the host spawns the loaded scenes' network objects and connects client 0; an
-// RPC method called on the host simply runs; the network scene manager loads through
-// SceneManagement and raises the Load scene event with its AsyncOperation.
+// host only. Each start makes a new scene manager, as a session does. Starting the host spawns the
+// loaded scenes' network objects and connects client 0; an RPC method called on the host simply
+// runs; the network scene manager loads through SceneManagement and raises the Load scene event
+// with its AsyncOperation.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -15,7 +16,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
         public bool IsServer { get; private set; }
         public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public readonly List<ulong> ConnectedClientsIds = new();
         public NetworkSceneManager SceneManager { get; private set; }
@@ -34,7 +34,7 @@ namespace Unity.Netcode
         public bool StartHost()
         {
             if (IsListening) { Debug.LogWarning("Cannot start host while an instance is already running"); return false; }
-            IsServer = IsHost = IsClient = IsListening = true;
+            IsServer = IsHost = IsListening = true;
             SceneManager = new NetworkSceneManager();
             for (int i = 0; i < UnityEngine.SceneManagement.SceneManager.sceneCount; i++) Spawn(UnityEngine.SceneManagement.SceneManager.GetSceneAt(i));
             ConnectedClientsIds.Add(0);
@@ -46,7 +46,7 @@ namespace Unity.Netcode
         public bool StartClient()
         {
             if (IsListening) { Debug.LogWarning("Cannot start client while an instance is already running"); return false; }
-            IsClient = IsListening = true;
+            IsListening = true;
             SceneManager = new NetworkSceneManager();
             return true;
         }
@@ -55,7 +55,7 @@ namespace Unity.Netcode
         {
             foreach (var id in ConnectedClientsIds.ToList()) OnClientDisconnectCallback?.Invoke(id);
             ConnectedClientsIds.Clear();
-            IsServer = IsHost = IsClient = IsListening = false;
+            IsServer = IsHost = IsListening = false;
             SceneManager = null;
             GetComponent<Transports.UTP.UnityTransport>()?.Shutdown();
         }
@@ -73,7 +73,6 @@ namespace Unity.Netcode
     {
         public SceneEventType SceneEventType;
         public AsyncOperation AsyncOperation;
-        public string SceneName;
     }
 
     public enum SceneEventProgressStatus { Started, ServerOnlyAction }
@@ -86,7 +85,7 @@ namespace Unity.Netcode
         {
             if (!NetworkManager.Singleton.IsServer) return SceneEventProgressStatus.ServerOnlyAction;
             var op = UnityEngine.SceneManagement.SceneManager.LoadSceneAsync(sceneName, mode);
-            OnSceneEvent?.Invoke(new SceneEvent { SceneEventType = SceneEventType.Load, AsyncOperation = op, SceneName = sceneName });
+            OnSceneEvent?.Invoke(new SceneEvent { SceneEventType = SceneEventType.Load, AsyncOperation = op });
             return SceneEventProgressStatus.Started;
         }
     }

@@ -32,14 +32,12 @@ namespace Unity.Services.Authentication
         }
 
         readonly string id;
-        public string Profile { get; }
         public bool IsSignedIn { get; private set; }
         public string PlayerId => IsSignedIn ? id : null;
         public string PlayerName => IsSignedIn && names.TryGetValue(id, out var n) ? n : null;
 
         AuthenticationService(string profile)
         {
-            Profile = profile;
             id = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(profile))).Substring(0, 24);
         }
 

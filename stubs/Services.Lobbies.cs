@@ -41,7 +41,6 @@ namespace Unity.Services.Lobbies.Models
         public string Id, Name, LobbyCode, HostId;
         public int MaxPlayers;
         public bool IsPrivate, IsLocked;
-        public DateTime LastUpdated;
         public List<Player> Players = new();
         public Dictionary<string, DataObject> Data = new();
         public int AvailableSlots => MaxPlayers - Players.Count;
@@ -93,7 +92,7 @@ namespace Unity.Services.Lobbies
             {
                 Id = NewCode(22, "abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789"), LobbyCode = NewCode(6, "ABCDEFGHJKLMNPQRSTUVWXYZ23456789"),
                 Name = lobbyName, MaxPlayers = maxPlayers, HostId = Caller, IsPrivate = options?.IsPrivate ?? false,
-                Data = options?.Data ?? new(), LastUpdated = DateTime.UtcNow
+                Data = options?.Data ?? new()
             };
             lobby.Players.Add(options?.Player ?? new Player(Caller));
             lobbies[lobby.Id] = lobby;
@@ -151,7 +150,6 @@ namespace Unity.Services.Lobbies
             lobby.MaxPlayers = options.MaxPlayers ?? lobby.MaxPlayers;
             lobby.HostId = options.HostId ?? lobby.HostId;
             lobby.IsLocked = options.IsLocked ?? lobby.IsLocked;
-            lobby.LastUpdated = DateTime.UtcNow;
             return Task.FromResult(lobby);
         }
 
@@ -175,7 +173,7 @@ namespace Unity.Services.Lobbies
 
         public Task SendHeartbeatPingAsync(string lobbyId)
         {
-            HostedBy(lobbyId).LastUpdated = DateTime.UtcNow;
+            HostedBy(lobbyId);
             return Task.CompletedTask;
         }
 

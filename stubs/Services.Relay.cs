@@ -46,7 +46,7 @@ namespace Unity.Services.Relay
                 RelayServer = new RelayServer { IpV4 = "127.0.0.1", Port = nextPort++ } };
         }
 
-        public Task<Allocation> CreateAllocationAsync(int maxConnections, string region = null)
+        public Task<Allocation> CreateAllocationAsync(int maxConnections)
         {
             if (maxConnections < 1 || maxConnections > 100) throw new RelayServiceException("Max connections must be from 1 to 100");
             var a = Allocate<Allocation>();

@@ -3,8 +3,8 @@
 // A prefab node: name, tag, layer, position, components (type name -> field values),
 // children; a child may be {"prefab": "path", ...overrides}. Field values: numbers, strings,
 // enum names, [x,y(,z)] vectors, [r,g,b,a] colours (or materials), "#path" for an object or
-// component inside the same prefab ("#" is its root), "@path" for another Resources asset,
-// arrays for lists and objects for dictionaries.
+// component inside the same prefab ("#" is its root), arrays for lists and objects for
+// dictionaries.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -107,7 +107,7 @@ namespace UnityEngine
                     var s = e.GetString();
                     if (t.IsEnum) return Enum.Parse(t, s);
                     if (t == typeof(string)) return s;
-                    var go = s == "#" ? root : s[0] == '#' ? root.transform.Find(s.Substring(1)).gameObject : (GameObject)Load(s.Substring(1));
+                    var go = s == "#" ? root : root.transform.Find(s.Substring(1)).gameObject;
                     return t == typeof(GameObject) ? go : go.GetComponent(t);
                 case JsonValueKind.Number: return Convert.ChangeType(e.GetDouble(), t);
                 case JsonValueKind.True: return true;

@@ -26,7 +26,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => Clone(original, null, null, Quaternion.identity);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, null, Quaternion.identity);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Clone(original, parent, position, rotation);
 
         static T Clone<T>(T original, Transform parent, Vector3? position, Quaternion rotation) where T : Object
@@ -336,7 +335,6 @@ namespace UnityEngine
         internal float z;
         public static Quaternion identity => default;
         public static Quaternion Euler(float x, float y, float z) => new() { z = ((z % 360) + 360) % 360 };
-        public Vector3 eulerAngles => new(0, 0, z);
         public static Quaternion operator *(Quaternion a, Quaternion b) => Euler(0, 0, a.z + b.z);
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {

@@ -37,6 +37,18 @@ public class OnlineTests
         return Authentication.PlayerId;
     }
 
+    /// Each of these players, signed in under its own profile, asks the menu's player for friendship.
+    static void RequestsFrom(params string[] profiles)
+    {
+        string me = Authentication.PlayerId;
+        foreach (var profile in profiles)
+        {
+            SignIn(profile, profile);
+            Await(FriendsService.Instance.AddFriendAsync(me));
+        }
+        SignIn("player");
+    }
+
     /// Another player, signed in under its own profile, hosts a lobby with a relay join code.
     static Lobby HostLobby(string profile, string name, int size, GameType type = GameType.Regular, bool isPrivate = false)
     {
@@ -84,14 +96,8 @@ public class OnlineTests
     public void FriendRequestsAreSentAcceptedAndDeclined()
     {
         Game.Start();
-        string me = Authentication.PlayerId;
-        foreach (var profile in new[] { "bea", "cid", "eve" })
-        {
-            SignIn(profile, profile);
-            Await(FriendsService.Instance.AddFriendAsync(me));
-        }
-        string eve = Authentication.PlayerId;
-        SignIn("player");
+        RequestsFrom("bea", "cid", "eve");
+        string eve = SignIn("eve");
         string dan = SignIn("dan", "dan");
         SignIn("player");
 
@@ -117,13 +123,7 @@ public class OnlineTests
     public void BlockedPlayersAreHiddenUntilUnblockedAndFriendsCanBeRemoved()
     {
         Game.Start();
-        string me = Authentication.PlayerId;
-        foreach (var profile in new[] { "bea", "cid", "eve" })
-        {
-            SignIn(profile, profile);
-            Await(FriendsService.Instance.AddFriendAsync(me));
-        }
-        SignIn("player");
+        RequestsFrom("bea", "cid", "eve");
         Run("click Friends", "click bea/Accept", "click cid/Accept");
 
         Run("click Friends/bea/Block", "click Requests/eve/Block");
@@ -145,12 +145,9 @@ public class OnlineTests
     public void FriendsListsRefreshOnTimeAndAreEmptyWhenSignedOut()
     {
         Game.Start();
-        string me = Authentication.PlayerId;
         Host.Find("Canvas").transform.Find("Friends screen").GetComponent<RelationshipManager>().friendsRefreshRate = 0.5f;
         Run("click Friends");
-        SignIn("bea", "bea");
-        Await(FriendsService.Instance.AddFriendAsync(me));
-        SignIn("player");
+        RequestsFrom("bea");
         Assert.Null(Host.Find("Requests/bea"));
         Run("wait 0.6");
         Assert.NotNull(Host.Find("Requests/bea"));
